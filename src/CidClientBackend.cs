@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 
-namespace Elvalio.CidClient
+namespace Elvalio.CidClient.Backend
 {
     /// <summary>
     /// Backend'deki DTO'lara uyumlu modeller.

@@ -421,7 +421,7 @@ namespace Elvalio.CidClient
             {
                 Log($"EŞLEŞTİRME: {selected.Id} id’li müşteriyle {numberToLink} numarası eşleştiriliyor...");
 
-                bool ok = await _backend.LinkPhoneAsync(selected.Id, numberToLink);
+                bool ok = await _backend.LinkPhoneAsync(selected.Id, numberToLink, false);
 
                 if (!ok)
                 {

@@ -8,9 +8,6 @@ namespace Elvalio.CidClient.Tests
 {
     public class BackendCallTests
     {
-        private static CidBackendClient Client(string baseUrl, string token = "") =>
-            new CidBackendClient(new CidSettings { ApiBaseUrl = baseUrl, DeviceToken = token });
-
         [Fact]
         public async Task CustomerOrders_AsksByCustomerAndReturnsRows()
         {
@@ -19,7 +16,7 @@ namespace Elvalio.CidClient.Tests
                  "orders":[{"id":90,"order_no":"S-90","delivered_at_h":"01.12.2026 10:00","products_text":"Tüp 12 kg × 2",
                             "qty":2,"total":300,"paid":280,"personel":"Ali","dealer":"Merkez Bayi"}]}
                 """));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             var resp = await client.GetCustomerOrdersAsync(7);
 
@@ -39,7 +36,7 @@ namespace Elvalio.CidClient.Tests
         public async Task CustomerOrders_ErrorsComeBackNotOk(int status, string body, string messageStart)
         {
             using var server = new TestBackend(r => (status, body));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             var resp = await client.GetCustomerOrdersAsync(7);
 
@@ -50,7 +47,7 @@ namespace Elvalio.CidClient.Tests
         [Fact]
         public async Task CustomerOrders_UnreachableServer_ComesBackNotOk()
         {
-            using var client = Client($"http://127.0.0.1:{TestBackend.FreePort()}/");
+            using var client = TestBackend.Client($"http://127.0.0.1:{TestBackend.FreePort()}/");
 
             var resp = await client.GetCustomerOrdersAsync(7);
 
@@ -62,7 +59,7 @@ namespace Elvalio.CidClient.Tests
         public async Task LinkPhone_PostsCustomerAndNumber()
         {
             using var server = new TestBackend(r => (200, "{\"ok\":true,\"message\":\"Bağlandı\"}"));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             bool ok = await client.LinkPhoneAsync(7, "905551112233", false);
 
@@ -80,7 +77,7 @@ namespace Elvalio.CidClient.Tests
         public async Task LinkPhone_RefusedOrErrorStatus_IsFalse(int status, string body)
         {
             using var server = new TestBackend(r => (status, body));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             Assert.False(await client.LinkPhoneAsync(7, "905551112233", true));
         }
@@ -90,7 +87,7 @@ namespace Elvalio.CidClient.Tests
         {
             using var server = new TestBackend(r => (200,
                 "{\"ok\":true,\"message\":\"Taslak oluşturuldu\",\"draft\":{\"id\":5,\"uuid\":\"u-5\",\"status\":\"draft\",\"sales_channel\":\"cid\"}}"));
-            using var client = Client(server.BaseUrl, "tok-1");
+            using var client = TestBackend.Client(server.BaseUrl, "tok-1");
             var request = new CidQuickOrderRequest
             {
                 AddressId = 11,
@@ -117,7 +114,7 @@ namespace Elvalio.CidClient.Tests
         public async Task QuickOrder_WithoutToken_SendsNothing()
         {
             using var server = new TestBackend(r => (200, "{\"ok\":true}"));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             var resp = await client.SendQuickOrderAsync(new CidQuickOrderRequest());
 
@@ -129,7 +126,7 @@ namespace Elvalio.CidClient.Tests
         public async Task QuickOrder_ErrorStatus_AnswersCodeAndBody()
         {
             using var server = new TestBackend(r => (422, "{\"ok\":false,\"message\":\"Adres bulunamadı.\"}"));
-            using var client = Client(server.BaseUrl, "tok-1");
+            using var client = TestBackend.Client(server.BaseUrl, "tok-1");
 
             var resp = await client.SendQuickOrderAsync(new CidQuickOrderRequest());
 
@@ -141,7 +138,7 @@ namespace Elvalio.CidClient.Tests
         {
             using var server = new TestBackend(r => (200,
                 "{\"dealers\":[{\"id\":1,\"name\":\"Merkez Bayi\",\"personels\":[{\"id\":8,\"name\":\"Ali\",\"dealer_id\":1}]}]}"));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             var dealers = await client.GetPersonelsAsync();
 
@@ -155,7 +152,7 @@ namespace Elvalio.CidClient.Tests
         public async Task Personels_ErrorStatus_GivesEmptyList()
         {
             using var server = new TestBackend(r => (401, "{\"ok\":false}"));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
 
             Assert.Empty(await client.GetPersonelsAsync());
         }
@@ -163,8 +160,8 @@ namespace Elvalio.CidClient.Tests
         [Fact]
         public void Client_RefusesBlankOrRelativeAddress()
         {
-            Assert.Throws<ArgumentException>(() => Client("  "));
-            var relative = Assert.Throws<ArgumentException>(() => Client("api/cid"));
+            Assert.Throws<ArgumentException>(() => TestBackend.Client("  "));
+            var relative = Assert.Throws<ArgumentException>(() => TestBackend.Client("api/cid"));
             Assert.IsType<UriFormatException>(relative.InnerException);
         }
     }

@@ -25,16 +25,13 @@ namespace Elvalio.CidClient.Tests
              "stats":{"total_calls":4,"answered":2,"missed":1,"busy":1,"avg_duration_sec":45,"last_status":"ringing"}}
             """;
 
-        private static CidBackendClient Client(string baseUrl, string token = "") =>
-            new CidBackendClient(new CidSettings { ApiBaseUrl = baseUrl, DeviceToken = token });
-
         [Fact]
         public async Task IncomingCall_LogsDigitsThenLooksUpAndParsesCustomer()
         {
             using var server = new TestBackend(r => r.Path == "/api/cid/log"
                 ? (201, "{\"id\":42,\"status\":\"ringing\"}")
                 : (200, LookupBody));
-            using var client = Client(server.BaseUrl, "tok-1");
+            using var client = TestBackend.Client(server.BaseUrl, "tok-1");
 
             (bool Ok, string? Body)? completed = null;
             CidLookupResponse? parsed = null;
@@ -76,7 +73,7 @@ namespace Elvalio.CidClient.Tests
         public async Task IncomingCall_FewerThanSixDigits_SendsNothing()
         {
             using var server = new TestBackend(r => (200, "{}"));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
             bool raised = false;
             client.LookupCompleted += (ok, body) => raised = true;
             client.CidLookupParsed += p => raised = true;
@@ -93,7 +90,7 @@ namespace Elvalio.CidClient.Tests
         public async Task IncomingCall_HtmlOrErrorLookup_FailsWithoutParse(int status, string body, bool bodyPassedOn)
         {
             using var server = new TestBackend(r => r.Path == "/api/cid/log" ? (201, "{\"id\":1}") : (status, body));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
             (bool Ok, string? Body)? completed = null;
             CidLookupResponse? parsed = new CidLookupResponse();
             client.LookupCompleted += (ok, b) => completed = (ok, b);
@@ -112,7 +109,7 @@ namespace Elvalio.CidClient.Tests
             using var server = new TestBackend(r => r.Path == "/api/cid/log"
                 ? (++logCalls == 1 ? (201, "{\"id\":42}") : (500, "{\"ok\":false}"))
                 : (200, "{\"matches\":[]}"));
-            using var client = Client(server.BaseUrl);
+            using var client = TestBackend.Client(server.BaseUrl);
             bool? lookupOk = null;
             client.LookupCompleted += (ok, b) => lookupOk = ok;
 
@@ -129,7 +126,7 @@ namespace Elvalio.CidClient.Tests
         [Fact]
         public async Task IncomingCall_UnreachableServer_ReportsMessage()
         {
-            using var client = Client($"http://127.0.0.1:{TestBackend.FreePort()}/");
+            using var client = TestBackend.Client($"http://127.0.0.1:{TestBackend.FreePort()}/");
             (bool Ok, string? Body)? completed = null;
             CidLookupResponse? parsed = new CidLookupResponse();
             client.LookupCompleted += (ok, b) => completed = (ok, b);

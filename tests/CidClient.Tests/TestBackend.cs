@@ -38,6 +38,10 @@ namespace Elvalio.CidClient.Tests
             _ = Task.Run(ServeAsync);
         }
 
+        /// <summary>The client as the program builds it, from its settings.</summary>
+        public static CidBackendClient Client(string baseUrl, string token = "") =>
+            new CidBackendClient(new CidSettings { ApiBaseUrl = baseUrl, DeviceToken = token });
+
         public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);

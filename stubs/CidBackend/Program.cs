@@ -324,7 +324,7 @@ CidLookupMatch ToMatch(StubCustomer c)
             Total = Total(last),
             Discount = last.Discount,
             Paid = last.Paid,
-            Balance = Total(last) - last.Discount - last.Paid,
+            Balance = Balance(last),
             Note = last.Note ?? "",
             Items = last.Items.Select(i => new CidLastOrderItem
             {
@@ -365,7 +365,7 @@ CidCustomerOrderRow ToRow(StubCustomer c, StubOrder o)
         Total = Total(o),
         Discount = o.Discount,
         Paid = o.Paid,
-        Balance = Total(o) - o.Discount - o.Paid,
+        Balance = Balance(o),
         AddressText = c.Addresses.FirstOrDefault(a => a.Id == o.AddressId)?.FullAddress,
         Note = o.Note,
         PersonelName = personel?.Name,
@@ -374,6 +374,8 @@ CidCustomerOrderRow ToRow(StubCustomer c, StubOrder o)
 }
 
 static decimal Total(StubOrder o) => o.Items.Sum(i => i.Qty * i.UnitPrice);
+
+static decimal Balance(StubOrder o) => Total(o) - o.Discount - o.Paid;
 
 static IResult Json(object body, int status = 200) =>
     Results.Content(JsonConvert.SerializeObject(body), "application/json", Encoding.UTF8, status);

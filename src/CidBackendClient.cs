@@ -113,6 +113,10 @@ namespace Elvalio.CidClient
 
             phoneCandidate = phoneFinal;
 
+            // Cleared before the post, so a failed, unreachable or unparsable log leaves null and
+            // never the previous call's id.
+            _lastCidLogId = null;
+
             // ===== 1) CID_LOG'a logla =====
             try
             {
@@ -138,10 +142,6 @@ namespace Elvalio.CidClient
                 var respText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 // The full response body is written to the log.
                 BackendLog?.Invoke($"LOG /api/cid/log -> {(int)response.StatusCode} => {respText}");
-
-                // Cleared before parsing, so a failed or unparsable log leaves null and never the
-                // previous call's id.
-                _lastCidLogId = null;
 
                 if (response.IsSuccessStatusCode && !string.IsNullOrWhiteSpace(respText))
                 {

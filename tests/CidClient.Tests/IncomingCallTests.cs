@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -105,9 +106,12 @@ namespace Elvalio.CidClient.Tests
         [Fact]
         public async Task IncomingCall_FailedLogPost_StillLooksUpAndClearsLogId()
         {
-            int logCalls = 0;
+            var logAnswers = new Queue<(int, string)>(new[]
+            {
+                (201, "{\"id\":42}"), (500, "{\"ok\":false}"), (201, "{\"id\":43}"), (-201, "{")
+            });
             using var server = new TestBackend(r => r.Path == "/api/cid/log"
-                ? (++logCalls == 1 ? (201, "{\"id\":42}") : (500, "{\"ok\":false}"))
+                ? logAnswers.Dequeue()
                 : (200, "{\"matches\":[]}"));
             using var client = TestBackend.Client(server.BaseUrl);
             bool? lookupOk = null;
@@ -119,6 +123,16 @@ namespace Elvalio.CidClient.Tests
 
             Assert.Equal(4, server.Requests.Count);
             Assert.Equal("/api/cid/lookup", server.Requests[3].Path);
+            Assert.True(lookupOk);
+            Assert.Null(client.LastCidLogId);
+
+            // A log post that fails on the network clears the id too.
+            await client.HandleIncomingCallAsync("05550000000", null!);
+            Assert.Equal(43, client.LastCidLogId);
+            lookupOk = null;
+            await client.HandleIncomingCallAsync("05550000000", null!);
+
+            Assert.Equal("/api/cid/lookup", server.Requests[^1].Path);
             Assert.True(lookupOk);
             Assert.Null(client.LastCidLogId);
         }

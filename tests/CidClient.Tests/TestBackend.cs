@@ -19,7 +19,7 @@ namespace Elvalio.CidClient.Tests
 
     /// <summary>
     /// HTTP listener on 127.0.0.1 that records every request and answers with the status and body
-    /// the test gives for it.
+    /// the test gives for it. A negative status drops the connection before the body is complete.
     /// </summary>
     public sealed class TestBackend : IDisposable
     {
@@ -79,9 +79,18 @@ namespace Elvalio.CidClient.Tests
 
                 var (status, body) = _answer(request);
                 var bytes = Encoding.UTF8.GetBytes(body);
-                ctx.Response.StatusCode = status;
+                ctx.Response.StatusCode = Math.Abs(status);
                 ctx.Response.ContentType = "application/json";
+                if (status < 0)
+                {
+                    ctx.Response.ContentLength64 = bytes.Length + 1;
+                }
                 await ctx.Response.OutputStream.WriteAsync(bytes);
+                if (status < 0)
+                {
+                    ctx.Response.Abort();
+                    continue;
+                }
                 ctx.Response.Close();
             }
         }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Elvalio.CidClient
 {
@@ -332,7 +333,7 @@ namespace Elvalio.CidClient
                     return null;
                 }
 
-                if (DateTime.TryParse(LastCallAtRaw, out var parsed))
+                if (DateTime.TryParse(LastCallAtRaw, null, DateTimeStyles.AssumeLocal, out var parsed))
                 {
                     return parsed;
                 }
@@ -354,7 +355,7 @@ namespace Elvalio.CidClient
                     return null;
                 }
 
-                if (DateTime.TryParse(FirstCallAtRaw, out var parsed))
+                if (DateTime.TryParse(FirstCallAtRaw, null, DateTimeStyles.AssumeLocal, out var parsed))
                 {
                     return parsed;
                 }
@@ -413,7 +414,7 @@ namespace Elvalio.CidClient
                     return null;
                 }
 
-                if (DateTime.TryParse(CallStartedAtRaw, out var parsed))
+                if (DateTime.TryParse(CallStartedAtRaw, null, DateTimeStyles.AssumeLocal, out var parsed))
                 {
                     return parsed;
                 }
@@ -436,7 +437,7 @@ namespace Elvalio.CidClient
                     return null;
                 }
 
-                if (DateTime.TryParse(CallEndedAtRaw, out var parsed))
+                if (DateTime.TryParse(CallEndedAtRaw, null, DateTimeStyles.AssumeLocal, out var parsed))
                 {
                     return parsed;
                 }

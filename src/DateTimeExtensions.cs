@@ -6,8 +6,8 @@ namespace Elvalio.CidClient
     public static class DateTimeExtensions
     {
         /// <summary>
-        /// Returns DateTime.MinValue for empty or unparseable text. RoundtripKind honours a "Z" or
-        /// an offset, so such input converts to local time correctly.
+        /// Returns DateTime.MinValue for empty or unparseable text. AssumeLocal converts a "Z" or an
+        /// offset to local time and takes text without either as local time already.
         /// </summary>
         public static DateTime ToLocalTime(this string isoString)
         {
@@ -19,7 +19,7 @@ namespace Elvalio.CidClient
             if (DateTime.TryParse(
                     isoString,
                     null,
-                    DateTimeStyles.RoundtripKind,
+                    DateTimeStyles.AssumeLocal,
                     out var result))
             {
                 return result.ToLocalTime();

@@ -626,10 +626,10 @@ namespace Elvalio.CidClient
                     var dateStr = last.DeliveredAt;
                     DateTime dt;
                     string dtDisplay = "-";
-                    // A value with a Z or an offset parses to local time already, and ToLocalTime
-                    // leaves it unchanged. A value without a zone is treated as UTC by
-                    // ToLocalTime. Empty or unparseable text shows a dash.
-                    if (!string.IsNullOrWhiteSpace(dateStr) && DateTime.TryParse(dateStr, out dt))
+                    // A value with a Z or an offset parses to local time, and a value without a
+                    // zone is taken as local time, so ToLocalTime leaves both unchanged. Empty or
+                    // unparseable text shows a dash.
+                    if (!string.IsNullOrWhiteSpace(dateStr) && DateTime.TryParse(dateStr, null, DateTimeStyles.AssumeLocal, out dt))
                     {
                         dtDisplay = dt.ToLocalTime().ToString("g");
                     }
@@ -768,8 +768,8 @@ namespace Elvalio.CidClient
 
             if (stats.LastCallAt.HasValue)
             {
-                // Newtonsoft reads a trailing Z as UTC, so this converts to the machine's zone. A
-                // value without a zone is treated as UTC.
+                // LastCallAt is parsed as local time, with a Z or an offset converted, so this
+                // leaves it unchanged.
                 var dt = stats.LastCallAt.Value.ToLocalTime();
                 var lastCallText = dt.ToString("g");
                 txtAnalysisLastCall.Text = lastCallText;

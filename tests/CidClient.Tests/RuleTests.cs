@@ -25,6 +25,22 @@ namespace Elvalio.CidClient.Tests
             Assert.Equal(expected, "2026-12-01T10:00:00+03:00".ToLocalTime());
             Assert.Equal(DateTime.MinValue, " ".ToLocalTime());
             Assert.Equal(DateTime.MinValue, "dün".ToLocalTime());
+
+            // Text without a zone is already local time and keeps its clock time.
+            var oldZone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul");
+                TimeZoneInfo.ClearCachedData();
+                Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), "2026-12-01T07:00:00Z".ToLocalTime());
+                Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), "2026-12-01 10:00:00".ToLocalTime());
+                Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), new CidLookupStats { LastCallAtRaw = "2026-12-01 10:00:00" }.LastCallAt!.Value.ToLocalTime());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", oldZone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

@@ -33,6 +33,11 @@ namespace Elvalio.CidClient
     {
         private readonly Dispatcher _dispatcher;
         private readonly object _stateSync = new object();
+        /// <summary>
+        /// Held around every SetEvents call, so a late unregistration cannot undo a newer
+        /// registration.
+        /// </summary>
+        private readonly object _nativeSync = new object();
 
         /// <summary>
         /// These fields keep the delegates handed to native code reachable. If only a local held
@@ -108,7 +113,10 @@ namespace Elvalio.CidClient
             {
                 try
                 {
-                    SetEvents(_callerCallback, _signalCallback);
+                    lock (_nativeSync)
+                    {
+                        SetEvents(_callerCallback, _signalCallback);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -142,13 +150,19 @@ namespace Elvalio.CidClient
 
             if (wasStarted)
             {
-                // Unregistering passes nulls to cid.dll. Any failure is ignored, and the status
-                // still becomes "stopped".
+                // Unregistering passes nulls to cid.dll, unless a Start since then has registered
+                // again. Any failure is ignored, and the status still becomes "stopped".
                 _ = Task.Run(() =>
                 {
                     try
                     {
-                        SetEvents(null, null);
+                        lock (_nativeSync)
+                        {
+                            if (!IsStarted())
+                            {
+                                SetEvents(null, null);
+                            }
+                        }
                     }
                     catch
                     {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace Elvalio.CidClient
@@ -10,7 +9,7 @@ namespace Elvalio.CidClient
         private const string ShortcutName = "ELVALIO CID Client.lnk";
 
         /// <summary>
-        /// Enabling creates or overwrites a shortcut to the entry assembly in the current user's
+        /// Enabling creates or overwrites a shortcut to the running exe in the current user's
         /// Startup folder. Disabling deletes it if present, so either direction can be repeated.
         /// Throws InvalidOperationException when the folder or exe path cannot be found.
         /// </summary>
@@ -32,8 +31,8 @@ namespace Elvalio.CidClient
                 return;
             }
 
-            string? exePath = Assembly.GetEntryAssembly()?.Location;
-            if (exePath is null)
+            string? exePath = Environment.ProcessPath;
+            if (string.IsNullOrEmpty(exePath))
                 throw new InvalidOperationException("Exe yolu alınamadı.");
 
             // Windows Script Host COM nesnesi

@@ -1555,11 +1555,11 @@ namespace Elvalio.CidClient
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            // X butonu basıldığında aslında pencere sadece gizlensin.
-            if (!_reallyClose)
+            // X butonu basıldığında ana pencere sadece gizlensin.
+            if (!_reallyClose && _isPrimary)
             {
-                // Unless CloseForReal was called, closing only hides the window, call windows
-                // included, and it keeps its backend and listener.
+                // Unless CloseForReal was called, closing only hides the primary window, and it
+                // keeps its backend and listener. A call window closes and releases its backend.
                 e.Cancel = true;
                 Hide();
                 return;

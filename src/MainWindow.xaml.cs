@@ -180,7 +180,9 @@ namespace Elvalio.CidClient
 
         private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new SettingsWindow(_settings) { Owner = this };
+            // The dialog edits a freshly loaded copy, so a cancelled or failed save leaves _settings
+            // as it was.
+            var dlg = new SettingsWindow(CidSettingsStorage.Load()) { Owner = this };
             var ok = dlg.ShowDialog();
             if (!ok.GetValueOrDefault())
                 return;

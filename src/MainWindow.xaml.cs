@@ -1124,10 +1124,8 @@ namespace Elvalio.CidClient
                     Meta = new CidQuickOrderMetaDto
                     {
                         Source = "cid",
-                        CallerPhone = !string.IsNullOrWhiteSpace(_currentPhoneNorm)
-                            ? _currentPhoneNorm
-                            : _currentPhoneRaw,
-                        CidLogId = cidLogId.HasValue ? (long?)cidLogId.Value : null,
+                        CallerPhone = callerPhone,
+                        CidLogId = cidLogId,
                         PersonelId = selectedPersonel?.Id
                     }
                 };

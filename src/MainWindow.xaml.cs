@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -380,7 +378,7 @@ namespace Elvalio.CidClient
                     _currentCidLogId = _backend?.LastCidLogId;
                     Log("[Lookup] Bu CID kartına bağlı cid_log_id = " + (_currentCidLogId?.ToString() ?? "-"));
 
-                    Log("[Lookup] " + (match.Customer?.FullName) + " için CID kartı güncellendi.");
+                    Log("[Lookup] " + match.Customer?.FullName + " için CID kartı güncellendi.");
                 }
                 catch (Exception ex)
                 {
@@ -820,10 +818,9 @@ namespace Elvalio.CidClient
                             ? c.CallStartedAt.Value.ToLocalTime().ToString("dd.MM HH:mm")
                             : "-";
 
-                        var dirRaw = c.Direction;
                         // Only "out" counts as outgoing. Any other value, null included, is shown
                         // as incoming.
-                        var dir = dirRaw == "out" ? "Çıkış" : "Geliş";
+                        var dir = c.Direction == "out" ? "Çıkış" : "Geliş";
                         var status = string.IsNullOrWhiteSpace(c.Status) ? "-" : c.Status;
                         var durStr = (c.DurationSec.HasValue && c.DurationSec.Value > 0)
                             ? $"{c.DurationSec.Value} sn"
@@ -1531,14 +1528,13 @@ namespace Elvalio.CidClient
             }
 
             // Debug log dosyası (arka planda, UI'ı bloklama)
-            var fullLine = line;
             // The file write runs on a pool thread and any error is swallowed. The relative file
             // name resolves against the process's current directory.
             _ = Task.Run(() =>
             {
                 try
                 {
-                    System.IO.File.AppendAllText("cid-debug.log", fullLine + Environment.NewLine);
+                    File.AppendAllText("cid-debug.log", line + Environment.NewLine);
                 }
                 catch
                 {
